@@ -9,9 +9,8 @@ using System.Collections;
 namespace SELVEREN.Data
 {
     /// <summary>
-    /// One instance serves every caller and holds a single connection and transaction in fields, so
-    /// calls from different threads share them; a transaction started here captures every later
-    /// call until commit or rollback.
+    /// One instance serves every caller; its connection and transaction are kept per thread, so a
+    /// transaction started here captures every later call of the same thread until commit or rollback.
     /// </summary>
     public sealed class DataProvider
     {
@@ -39,8 +38,10 @@ namespace SELVEREN.Data
         /// </summary> 
         private string _connectionString = string.Empty;
         // Define the data objects
-        private SqlConnection _dbConnection = null;
-        private SqlTransaction _dbTransaction = null;
+        [ThreadStatic]
+        private static SqlConnection _dbConnection;
+        [ThreadStatic]
+        private static SqlTransaction _dbTransaction;
         #endregion Private Members
         #region Public Members
         /// <summary>
@@ -80,8 +81,7 @@ namespace SELVEREN.Data
         {
             try
             {
-                // OpenConnection swallows its own errors and leaves the connection null, so the
-                // check below is what prevents beginning a transaction without one.
+                // OpenConnection passes its errors on and leaves the connection null.
                 OpenConnection();
                 if (_dbConnection != null)
                     _dbTransaction = _dbConnection.BeginTransaction(IsolationLevel.ReadCommitted, "dbTransaction");
@@ -89,10 +89,10 @@ namespace SELVEREN.Data
             }
             catch
             {
-                // Any failure leaves no transaction, so following calls run on their own
-                // connections without a transaction.
+                // Any failure leaves no transaction and is passed on to the caller.
                 _dbTransaction = null;
                 this.CloseConnection();
+                throw;
             }
         }
 
@@ -360,14 +360,12 @@ namespace SELVEREN.Data
                         if (insertCommand.Connection.State == ConnectionState.Open)
                         {
                             results = insertCommand.ExecuteScalar();
-                            // This checks the caller's Hashtable under "@output" in lower case,
-                            // not the command's "@Output" parameter, and reads the value the
-                            // caller passed in; a positive integer there replaces the scalar
-                            // result.
-                            if (parameters.Contains("@output"))
+                            // When the procedure takes "@Output", a positive integer in its output
+                            // value replaces the scalar result.
+                            if (insertCommand.Parameters.Contains("@Output"))
                             {
                                 int i = 0;
-                                int.TryParse(parameters["@output"].ToString(), out i);
+                                int.TryParse(insertCommand.Parameters["@Output"].Value.ToString(), out i);
                                 if (i > 0)
                                     results = i;
                             }
@@ -381,7 +379,7 @@ namespace SELVEREN.Data
             }
             catch
             {
-                results = -1;
+                throw;
             }
 
             finally
@@ -423,7 +421,7 @@ namespace SELVEREN.Data
             }
             catch
             {
-                results = -1;
+                throw;
             }
 
             finally
@@ -447,11 +445,11 @@ namespace SELVEREN.Data
                 SqlCommand selectCommand = GetDataCommand(commandText, parameters);
                 if (selectCommand != null)
                 {
-                    // Reads always open their own connection and never enlist in the current
-                    // transaction; their CloseConnection also drops the shared connection a
-                    // running transaction depends on.
-                    OpenConnection();
+                    // Within a transaction, reads run on its connection and leave it open.
+                    if (_dbTransaction == null)
+                        OpenConnection();
                     selectCommand.Connection = _dbConnection;
+                    selectCommand.Transaction = _dbTransaction;
                     if (selectCommand.Connection != null)
                         if (selectCommand.Connection.State == ConnectionState.Open)
 
@@ -474,7 +472,8 @@ namespace SELVEREN.Data
 
             finally
             {
-                CloseConnection();
+                if (_dbTransaction == null)
+                    CloseConnection();
             }
 
 
@@ -491,8 +490,10 @@ namespace SELVEREN.Data
                 SqlCommand selectCommand = GetDataCommand(commandText);
                 if (selectCommand != null)
                 {
-                    OpenConnection();
+                    if (_dbTransaction == null)
+                        OpenConnection();
                     selectCommand.Connection = _dbConnection;
+                    selectCommand.Transaction = _dbTransaction;
                     if (selectCommand.Connection != null)
                         if (selectCommand.Connection.State == ConnectionState.Open)
 
@@ -513,7 +514,8 @@ namespace SELVEREN.Data
 
             finally
             {
-                CloseConnection();
+                if (_dbTransaction == null)
+                    CloseConnection();
             }
 
 
@@ -529,8 +531,10 @@ namespace SELVEREN.Data
                 SqlCommand selectCommand = GetDataCommand(commandText, parameters);
                 if (selectCommand != null)
                 {
-                    OpenConnection();
+                    if (_dbTransaction == null)
+                        OpenConnection();
                     selectCommand.Connection = _dbConnection;
+                    selectCommand.Transaction = _dbTransaction;
                     if (selectCommand.Connection != null)
                         if (selectCommand.Connection.State == ConnectionState.Open)
 
@@ -551,7 +555,8 @@ namespace SELVEREN.Data
 
             finally
             {
-                CloseConnection();
+                if (_dbTransaction == null)
+                    CloseConnection();
             }
 
 
@@ -571,8 +576,10 @@ namespace SELVEREN.Data
 
                 if (selectCommand != null)
                 {
-                    OpenConnection();
+                    if (_dbTransaction == null)
+                        OpenConnection();
                     selectCommand.Connection = _dbConnection;
+                    selectCommand.Transaction = _dbTransaction;
                     if (selectCommand.Connection != null)
                         if (selectCommand.Connection.State == ConnectionState.Open)
 
@@ -593,7 +600,8 @@ namespace SELVEREN.Data
 
             finally
             {
-                CloseConnection();
+                if (_dbTransaction == null)
+                    CloseConnection();
             }
 
 
@@ -614,15 +622,13 @@ namespace SELVEREN.Data
             {
                 if (_dbConnection == null)
                     _dbConnection = new SqlConnection(ConnectionString);
-                // Called on every operation; within a transaction the connection is already open
-                // and Open throws, which the catch turns into a null connection.
                 _dbConnection.Open();
             }
             catch
             {
-                // Callers detect a failed open only through the null connection or its closed
-                // state.
+                // The connection is left null and the cause passed on to the caller.
                 _dbConnection = null;
+                throw;
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Data.SqlClient;
 using System.Linq;
 using SELVEREN.Data;
 using Xunit;
@@ -67,6 +68,17 @@ namespace JSCustomPaging.Tests
             Assert.Null(db.GetDataTable("sp_Missing", new Hashtable { { "@FromId", 1 } }));
             Assert.Null(db.GetDataSet("SELECT * FROM Missing"));
             Assert.Null(db.GetDataSet("sp_Missing", new Hashtable { { "@FromId", 1 } }));
+
+            string configured = db.ConnectionString;
+            db.ConnectionString = "Data Source=127.0.0.1,1;Connect Timeout=2;User ID=sa;Password=stand-in";
+            try
+            {
+                Assert.Null(db.GetDataTable("SELECT * FROM Notes"));
+            }
+            finally
+            {
+                db.ConnectionString = configured;
+            }
         }
 
         [Fact]
@@ -76,7 +88,9 @@ namespace JSCustomPaging.Tests
 
             Assert.Equal(7, db.ExecuteScaler("sp_GetNotes", new Hashtable { { "@FromId", 5 } }));
             Assert.Equal("four", db.ExecuteScalarQuery("SELECT Text FROM Notes WHERE Id = 4"));
-            Assert.Equal(-1, db.ExecuteScalarQuery("SELECT * FROM Missing"));
+            Assert.Equal(3, db.ExecuteScaler("sp_AddNoteOutput", new Hashtable { { "@Id", 8 }, { "@Text", "eight" }, { "@Output", null } }));
+            Assert.Throws<SqlException>(() => db.ExecuteScalarQuery("SELECT * FROM Missing"));
+            Assert.Throws<SqlException>(() => db.ExecuteScaler("sp_Missing", new Hashtable { { "@FromId", 1 } }));
         }
 
         [Fact]
@@ -93,6 +107,20 @@ namespace JSCustomPaging.Tests
             db.ExecuteQuery("sp_AddNote", Note(4, "four"));
             db.RollbackTransaction();
             Assert.Equal(2, Count());
+
+            db.StartTransaction();
+            db.ExecuteQuery("INSERT INTO Notes (Id, Text) VALUES (5, 'five')");
+            Assert.Equal(3, db.GetDataTable("SELECT * FROM Notes").Rows.Count);
+            Assert.Equal(1, db.ExecuteNonQuery("sp_AddNote", Note(6, "six")));
+            db.RollbackTransaction();
+            Assert.Equal(2, Count());
+
+            db.StartTransaction();
+            var otherThread = new System.Threading.Thread(() => db.ExecuteNonQuery("INSERT INTO Notes (Id, Text) VALUES (7, 'seven')"));
+            otherThread.Start();
+            otherThread.Join();
+            db.RollbackTransaction();
+            Assert.Equal(3, Count());
         }
     }
 }

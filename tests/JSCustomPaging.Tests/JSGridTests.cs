@@ -32,6 +32,9 @@ namespace JSCustomPaging.Tests
             Assert.Equal("Oslo", users[0].City);
             Assert.Equal("berg.lars@example.com", users[0].email);
             Assert.All(users, u => Assert.Equal(new[] { 10, 23, 3 }, new[] { u.CountData, u.TotalRecords, u.NumberOfPage }));
+
+            var atTheSameTime = Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(8).Select(_ => GetAllUserData(11, 10, "Name DESC")).ToArray();
+            Assert.All(atTheSameTime, page => Assert.Equal(users.Select(u => u.User_id), page.Select(u => u.User_id)));
         }
 
         [Fact]
