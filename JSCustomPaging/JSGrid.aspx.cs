@@ -25,8 +25,7 @@ namespace JSCustomPaging
         {
             List<AllUsers> resultList = new List<AllUsers>();
             Users objUsers = new Users();
-            DataTable dt = new DataTable();
-            dt = objUsers.GetAllUser(StartIndex, PageSize, SortingOrder);
+            DataTable dt = objUsers.GetAllUser(StartIndex, PageSize, SortingOrder);
             // A null table gives an empty array, not an error, so the client must treat zero rows
             // as an empty page.
             if (dt != null)
@@ -64,9 +63,9 @@ namespace JSCustomPaging
             private string name;
             private string city;
             private string Email;
-            private int Count1;
-            private int TotalRecords1;
-            private int NumberOfPage1;
+            private int countData;
+            private int totalRecords;
+            private int numberOfPage;
 
             public int User_id
             {
@@ -93,18 +92,18 @@ namespace JSCustomPaging
 
             public int CountData
             {
-                get { return Count1; }
-                set { Count1 = value; }
+                get { return countData; }
+                set { countData = value; }
             }
             public int TotalRecords
             {
-                get { return TotalRecords1; }
-                set { TotalRecords1 = value; }
+                get { return totalRecords; }
+                set { totalRecords = value; }
             }
             public int NumberOfPage
             {
-                get { return NumberOfPage1; }
-                set { NumberOfPage1 = value; }
+                get { return numberOfPage; }
+                set { numberOfPage = value; }
             }
         }
     }

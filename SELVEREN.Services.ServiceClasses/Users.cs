@@ -9,7 +9,6 @@ namespace SELVEREN.Services.ServiceClasses
         /// </summary>
         public DataTable GetAllUser(int StartIndex, int PageSize, string SortingOrder)
         {
-            DataTable dataTable = null;
             // Keys must match the sp_User parameter names, including the @ prefix; Hashtable.Add
             // throws if a key is added twice.
             System.Collections.Hashtable hashTable = new System.Collections.Hashtable();
@@ -18,8 +17,7 @@ namespace SELVEREN.Services.ServiceClasses
             hashTable.Add("@PageSize", PageSize);
             // The sort order string is passed on unchecked.
             hashTable.Add("@SortOrder", SortingOrder);
-            dataTable = DataProvider.Instance.GetDataTable("sp_User", hashTable);
-            return dataTable;
+            return DataProvider.Instance.GetDataTable("sp_User", hashTable);
         }
     }
 }
